@@ -219,7 +219,7 @@ namespace Emulator_Script_Compiler
             // Output goes first to a hidden "~temp_" file in the same folder and is copied over
             // the target only on success, so a failed conversion leaves an existing output file
             // unchanged.
-            string fileTemp = fileOut.Substring(0, fileOut.LastIndexOf("\\") + 1) + "~temp_" + fileOut.Substring(fileOut.LastIndexOf("\\") + 1);
+            string fileTemp = fileOut.Substring(0, fileOut.LastIndexOf(Path.DirectorySeparatorChar) + 1) + "~temp_" + fileOut.Substring(fileOut.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
             frmMain.lstStatus.Items.Clear();
             frmMain.mnuStatusContextCopy.Enabled = true;
