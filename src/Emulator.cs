@@ -1079,8 +1079,8 @@ namespace Emulator_Script_Compiler
                     }
 
                     // Walks the breaks from newest to oldest. Entries owned by this loop depth get
-                    // the exit address. At the first entry owned by an outer loop, the walk stops
-                    // and the already patched entries above it are removed.
+                    // the exit address. The walk stops at the first entry owned by an outer loop,
+                    // and the patched entries are then removed.
                     for (i = breaks.Count - 1; i >= 0; i--)
                     {
                         if (breaks[i].Parent == forCount)
@@ -1091,10 +1091,10 @@ namespace Emulator_Script_Compiler
                         }
                         else
                         {
-                            breaks.RemoveRange(i + 1, breaks.Count - (i + 1));
                             break;
                         }
                     }
+                    breaks.RemoveRange(i + 1, breaks.Count - (i + 1));
                     
                     forCount--;
                     return true;
@@ -1340,10 +1340,9 @@ namespace Emulator_Script_Compiler
             int file, array;
             uint numLength, resetFile = 0, resetArray = 0;
             string functName = StripWS(functionLine.Substring(0, functionLine.IndexOf("("))).ToLower();
-            // The arguments are read from the current line field, not from functionLine. After the
-            // surrounding parentheses are removed, the arguments are split on commas, and an empty
-            // argument such as in "tx(,)" is rejected.
-            string arg = StripWS(line.Substring(line.IndexOf("(")));
+            // After the surrounding parentheses are removed, the arguments are split on commas, and
+            // an empty argument such as in "tx(,)" is rejected.
+            string arg = StripWS(functionLine.Substring(functionLine.IndexOf("(")));
             string[] argv;
 
             string regExpFunct = "^(\\(.*\\))$";
