@@ -1416,7 +1416,8 @@ namespace Emulator_Script_Compiler
                     return false;
                 }
 
-                InsertOpcode(((int)OPCODE.MODE).ToString() + " " + arg);
+                CheckHex(arg, ref numLength);
+                InsertOpcode(((int)OPCODE.MODE).ToString() + " " + numLength.ToString());
             }
             else if (functName == "trigger" && numLength == 1)
             {
@@ -1469,7 +1470,11 @@ namespace Emulator_Script_Compiler
                     return false;
                 }
 
-                file = FileSetup(argv[0]);
+                if ((file = FileSetup(argv[0])) == -1)
+                {
+                    return false;
+                }
+
                 // A file already open in this block must be closed with fileclose before it can be
                 // opened again.
                 if (this.file[file].AccessType != ACCESSTYPE.NONE)
@@ -1622,10 +1627,15 @@ namespace Emulator_Script_Compiler
                     string indexStr = arg.Substring(arg.IndexOf('[') + 1);
                     indexStr = indexStr.Substring(0, indexStr.Length - 1);
                     int tempReg1 = CheckExpression(indexStr);
+                    if (tempReg1 == -1)
+                    {
+                        return false;
+                    }
                     // Byte count of an array element: FBYTE type index indexRegister. A plain
                     // scalar form below omits the register, and a whole array without an index is
                     // rejected.
                     InsertOpcode(((int)OPCODE.FBYTE).ToString() + " " + ((int)var[array].Type).ToString() + " " + var[array].Index.ToString() + " " + tempReg1);
+                    globalTempReg[tempReg1] = false;
                 }
                 else
                 {
@@ -1839,20 +1849,19 @@ namespace Emulator_Script_Compiler
 
             exp = exp.Substring(i);
 
+            // The search loop exits on the first free slot, so the first free register is always
+            // chosen. It runs to MAXTEMPVARS only when every register is taken.
             for (temp = 0; temp < MAXTEMPVARS; temp++)
             {
                 if (!globalTempReg[temp])
                     break;
+            }
 
-                // The search loop exits on the first free slot, so the first free register is
-                // always chosen. Because the loop condition is temp < MAXTEMPVARS, the temp ==
-                // MAXTEMPVARS test inside it is reached only while temp is still below the limit.
-                if (temp == MAXTEMPVARS)
-                {
-                    frmMain.lstStatus.Items.Add(string.Format("LINE {0} : ERROR: memory overflow", lineCount));
-                    isError = true;
-                    return -1;
-                }
+            if (temp == MAXTEMPVARS)
+            {
+                frmMain.lstStatus.Items.Add(string.Format("LINE {0} : ERROR: memory overflow", lineCount));
+                isError = true;
+                return -1;
             }
 
             // A leading '~' loads the operand and then emits INV on the same register.
@@ -2178,6 +2187,11 @@ namespace Emulator_Script_Compiler
 
             if ((array = GetVarIndex(argv[0].ToLower()) + 1) == 0)
             {
+                if (argv[0].ToLower().StartsWith("0x"))
+                {
+                    argv[0] = argv[0].Substring(2);
+                }
+
                 // Each uppercase 'X' in a receive pattern is a wildcard. The match value gets '0'
                 // there, and a mask gets "0" for each wildcard and "f" for each fixed character.
                 // For example, "12XX" gives the message "1200" and the mask "ff00".
@@ -2530,9 +2544,9 @@ namespace Emulator_Script_Compiler
                         varInfo.VarNames = varInfo.VarNames.Remove(varInfo.VarNames.IndexOf(" " + var[i].Name + " ") + 1, var[i].Name.Length);
                         varInfo.VarNames = varInfo.VarNames.Replace("  ", " ");
                         // Only unnamed message arrays reach this branch, so the array count and
-                        // byte usage shrink by exactly their share.
+                        // byte usage shrink by exactly their share, the length byte included.
                         varInfo.NumARRAY--;
-                        numArrayBytesInUse -= var[i].Size;
+                        numArrayBytesInUse -= var[i].Size + 1;
                         var[i].Name = null;
                         var[i].Type = VARTYPE.UINT8;
                         var[i].Index = 0;
