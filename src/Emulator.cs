@@ -249,6 +249,7 @@ namespace Emulator_Script_Compiler
             }
             catch
             {
+                fin.Close();
                 frmMain.lstStatus.Items.Add("Buffer file cannot be opened.");
                 frmMain.lstStatus.Items.Add("");
                 frmMain.lstStatus.Items.Add("Conversion failed.");
